@@ -212,7 +212,7 @@ namespace Fine.Proxima.GuiTest
                     }
                     else if (arg.Equals("-demo", StringComparison.OrdinalIgnoreCase))
                     {
-                        expectDemoProduct = false;
+                        expectDemoProduct = true;
                         // Any DemoProduct other than Support makes startup call DemoLogin instead
                         // of a real login.
                         this.DemoProduct = ProductGroup.GEO5;
@@ -220,12 +220,19 @@ namespace Fine.Proxima.GuiTest
                     }
                     else if (expectDemoProduct)
                     {
+                        expectDemoProduct = false;
                         if (arg.StartsWith("F", StringComparison.OrdinalIgnoreCase))
                         {
                             this.DemoProduct = ProductGroup.FINEC;
                         }
+                        else if (arg.StartsWith("T", StringComparison.OrdinalIgnoreCase))
+                        {
+                            this.DemoProduct = ProductGroup.TRUSS4;
+                        }
                     }
-                    else if (arg.Equals("-product", StringComparison.OrdinalIgnoreCase))
+                    // The product-update shortcut passes "-update <product> <version>"; the
+                    // product is read as after -product, and the version is not used.
+                    else if (arg.Equals("-product", StringComparison.OrdinalIgnoreCase) || arg.Equals("-update", StringComparison.OrdinalIgnoreCase))
                     {
                         expectUser = false;
                         expectPassword = false;

@@ -1312,7 +1312,89 @@ namespace Fine.Proxima.GuiTest.Model
       CurrentProgressValue = 0;
       InstallResult = RESULT_SERVICE_SUCCESS;
       ProgressMode = PROGRESS_SERVICE;
+      await PerformServiceUninstall();
       CurrentViewId = VIEW_RESULT_INFO;
+    }
+
+    /// <summary>
+    /// Removes the licensing service through the elevated helper, as PerformServiceInstall
+    /// installs it: the helper gets "remove" with the service's downloaded and installed paths
+    /// and calls GaldaRel.DoRemoveService. Returns the helper's exit code (1 on success), or
+    /// -1000 if no exit code was obtained.
+    /// </summary>
+    internal async Task<int> PerformServiceUninstall()
+    {
+      UserCanceled = false;
+      CanCancel = false;
+      CurrentViewId = VIEW_PROGRESS_INFO;
+
+      Guid guid = Guid.NewGuid();
+      string userFolder = Path.Combine(MachineInfo.Instance.UserInstallPath, "Common");
+      string machFolder = MachineInfo.Instance.LicenseInstallPath;
+      int? exitCode = null;
+      using (var pipeServer = new NamedPipeServerStream("Proxima_" + guid, PipeDirection.InOut))
+      {
+        var pipe = new StreamString(pipeServer);
+        var p = CreateServiceHelper(guid, userFolder, machFolder);
+        try
+        {
+          p.Start();
+
+          var ftr = new User.UserSelectedFeatures(null);
+          ftr.ForceProgramSelected("LicenseService");
+          string srvitemName = LoginData.Support_ProductManifest.GetInstallFiles(ftr,
+                SelectedProduct.UserFeatures.UserSelectedArchitecture, null).Last().Name;
+
+          // Waits at most 20 seconds for the helper; writing to a pipe that is not connected
+          // throws into the catch below.
+          await Task.WhenAny(pipeServer.WaitForConnectionAsync(), Task.Delay(20 * 1000));
+          await pipe.WriteStringAsync("remove");
+          await pipe.WriteStringAsync(Path.Combine(userFolder, srvitemName));
+          await pipe.WriteStringAsync(Path.Combine(machFolder, Path.ChangeExtension(srvitemName, ".exe")));
+          if (await Task.Run(() => p.WaitForExit(3 * 60 * 1000)))
+          {
+            exitCode = p.ExitCode;
+          }
+        }
+        catch (Exception)
+        {
+
+        }
+        finally
+        {
+          p.Dispose();
+        }
+      }
+      await LoginData.TestFineClientServiceVersion();
+      UpdateNeedsServiceUpdate();
+      InstallResult = exitCode == 1 ? RESULT_SERVICE_SUCCESS : RESULT_SERVICE_ERROR;
+      return exitCode ?? -1000;
+    }
+
+    /// <summary>
+    /// The elevated helper: a second copy of this program with the /FLS_INSTALL switch, which
+    /// connects back over the pipe named after guid. Returned not yet started.
+    /// </summary>
+    private static System.Diagnostics.Process CreateServiceHelper(Guid guid, string userFolder, string machFolder)
+    {
+      // Element 0 of the command-line arguments is the running executable, so the elevated helper
+      // is this same program.
+      string exePath = Environment.GetCommandLineArgs()[0];
+      var p = new System.Diagnostics.Process();
+      p.StartInfo.FileName = exePath;
+      // The two folders are passed on the command line as well as over the pipe. The helper checks
+      // that each path it later receives starts with the matching folder, and refuses the request
+      // otherwise.
+      p.StartInfo.Arguments = $"/FLS_INSTALL \"{guid}\" \"{userFolder}\" \"{machFolder}\"";
+
+      // The "runas" verb only takes effect with UseShellExecute set to true. Start() asks for
+      // elevation, so declining the prompt throws and ends up in the caller's catch.
+      p.StartInfo.Verb = "runas";
+      p.StartInfo.UseShellExecute = true;
+      p.StartInfo.CreateNoWindow = true;
+      p.StartInfo.ErrorDialog = false;
+      p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+      return p;
     }
 
     /// <summary>
@@ -1339,25 +1421,10 @@ namespace Fine.Proxima.GuiTest.Model
          new NamedPipeServerStream("Proxima_" + guid, PipeDirection.InOut);
       var pipe = new StreamString(pipeServer);
 
-      // Element 0 of the command-line arguments is the running executable, so the elevated helper
-      // is this same program.
-      string exePath = Environment.GetCommandLineArgs()[0];
       string userFolder = Path.Combine(MachineInfo.Instance.UserInstallPath, "Common");
       string machFolder = MachineInfo.Instance.LicenseInstallPath;
-      var p = new System.Diagnostics.Process();
-      p.StartInfo.FileName = exePath;
-      // The two folders are passed on the command line as well as over the pipe. The helper checks
-      // that each path it later receives starts with the matching folder, and refuses the request
-      // otherwise.
-      p.StartInfo.Arguments = $"/FLS_INSTALL \"{guid}\" \"{userFolder}\" \"{machFolder}\"";
-
-      // The "runas" verb only takes effect with UseShellExecute set to true. Start() asks for
-      // elevation here, so declining the prompt throws and ends up in the empty catch below.
-      p.StartInfo.Verb = "runas";
-      p.StartInfo.UseShellExecute = true;
-      p.StartInfo.CreateNoWindow = true;
-      p.StartInfo.ErrorDialog = false;
-      p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+      // Declining the elevation prompt makes Start() throw into the empty catch below.
+      var p = CreateServiceHelper(guid, userFolder, machFolder);
 
       bool result = false;
       int? exitCode = null;
@@ -1520,7 +1587,8 @@ namespace Fine.Proxima.GuiTest.Model
     /// exists. Return codes: 1 means installed and the service answered. -2 means an empty command,
     /// which includes end of stream. -3 or -4 means a path outside the allowed source or target
     /// folder. -7 means the service did not answer after install. 0 means the installer sent
-    /// "exit". -1 means an exception, or an install that did not return 1.
+    /// "exit". -1 means an exception, or an install that did not return 1. "remove" returns
+    /// DoRemoveService's code.
     /// </summary>
     internal static int ServiceInstallClient(string pipeGuid, string sourcePath, string targetPath)
     {
@@ -1533,7 +1601,7 @@ namespace Fine.Proxima.GuiTest.Model
         while (true)
         {
           var cmd = pipe.ReadString();
-          if (cmd == "run")
+          if (cmd == "run" || cmd == "remove")
           {
             var sfile = pipe.ReadString();
             var sfile1 = pipe.ReadString();
@@ -1547,6 +1615,11 @@ namespace Fine.Proxima.GuiTest.Model
             if (!sfile1.StartsWith(targetPath, StringComparison.OrdinalIgnoreCase))
             {
               return -4;
+            }
+            // "remove" returns what DoRemoveService returns: 1 on success, -5 otherwise.
+            if (cmd == "remove")
+            {
+              return Model.Machine.GaldaRel.DoRemoveService(sfile, sfile1);
             }
 
             int install = Model.Machine.GaldaRel.DoInstallService(sfile, sfile1);
