@@ -6,6 +6,11 @@
 //   gzipped, under /proxima/install.1/Support/ the Support manifest plain, and under both the
 //   files gzipped, addressed by their SHA-256 hash. The manifests are made from the templates in
 //   manifests/ and the placeholder files in files/<product>/, whose sizes and hashes it computes.
+// It also stands in for the local licensing service, a Windows service that cannot run here, in one
+// thing only: on http://localhost:<service port>/api it answers the service's version query with
+// {"version":"..."}, the X86 Files Version of LicenseService in the Support manifest it serves. The
+// service port is GaldaRel.DefaultPort (55567) unless the second argument gives another; the setup
+// then needs port=<that port> in the [local] section of GallaTroSvc.ini.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,23 +28,42 @@ namespace Fine.Proxima.StandIn
     {
         public const int DefaultPort = 8888;
 
+        /// <summary>
+        /// The local licensing service's default port, as GaldaRel.DefaultPort.
+        /// </summary>
+        public const int DefaultServicePort = 55567;
+
         const string RefusalJson = "{\"success\":false,\"message\":\"The licence API stand-in refuses every login.\"}";
 
         readonly HttpListener listener = new HttpListener();
         readonly Dictionary<string, byte[]> resources = new Dictionary<string, byte[]>();
+        readonly int servicePort;
+        readonly byte[] serviceVersionJson;
 
         /// <summary>
         /// The manifests as served, unpacked, by product name; for the README and the tests.
         /// </summary>
         public readonly Dictionary<string, XDocument> Manifests = new Dictionary<string, XDocument>();
 
-        public VendorStandIn(string dataFolder, int port)
+        /// <param name="servicePort">When above 0, the licensing service's version query is also
+        /// answered on localhost at this port.</param>
+        public VendorStandIn(string dataFolder, int port, int servicePort = 0)
         {
             foreach (var template in Directory.GetFiles(Path.Combine(dataFolder, "manifests"), "*.xml"))
             {
                 AddProduct(XDocument.Load(template), dataFolder);
             }
             listener.Prefixes.Add($"http://*:{port}/");
+
+            this.servicePort = servicePort;
+            if (servicePort > 0)
+            {
+                string version = Manifests["Support"].Root.Elements("Program")
+                    .Where(p => p.Attribute("Name").Value == "LicenseService").Elements("Files")
+                    .First(f => f.Attribute("Architecture").Value == "X86").Attribute("Version").Value;
+                serviceVersionJson = Encoding.UTF8.GetBytes($"{{\"version\":\"{version}\"}}");
+                listener.Prefixes.Add($"http://localhost:{servicePort}/");
+            }
         }
 
         void AddProduct(XDocument manifest, string dataFolder)
@@ -120,7 +144,12 @@ namespace Fine.Proxima.StandIn
             byte[] body;
             using (var response = context.Response)
             {
-                if (path.StartsWith("/api/", StringComparison.Ordinal))
+                if (servicePort > 0 && context.Request.LocalEndPoint.Port == servicePort)
+                {
+                    response.StatusCode = path == "/api" ? 200 : 404;
+                    body = path == "/api" ? serviceVersionJson : new byte[0];
+                }
+                else if (path.StartsWith("/api/", StringComparison.Ordinal))
                 {
                     response.ContentType = "application/json";
                     body = Encoding.UTF8.GetBytes(RefusalJson);
@@ -143,10 +172,11 @@ namespace Fine.Proxima.StandIn
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : DefaultPort;
-            using (var standIn = new VendorStandIn(AppDomain.CurrentDomain.BaseDirectory, port))
+            int servicePort = args.Length > 1 ? int.Parse(args[1]) : DefaultServicePort;
+            using (var standIn = new VendorStandIn(AppDomain.CurrentDomain.BaseDirectory, port, servicePort))
             {
                 standIn.Start();
-                Console.WriteLine($"Vendor stand-in listening on port {port}; products: {string.Join(", ", standIn.Manifests.Keys)}");
+                Console.WriteLine($"Vendor stand-in listening on port {port}, licensing service version on localhost:{servicePort}; products: {string.Join(", ", standIn.Manifests.Keys)}");
                 new ManualResetEvent(false).WaitOne();
             }
         }
