@@ -31,6 +31,7 @@ namespace Fine.Proxima.GuiTest.Model
     private const int PROGRESS_UPDATE = 2;
     private const int PROGRESS_REMOVE = 3;
     private const int PROGRESS_SERVICE = 4;
+    private const int PROGRESS_SERVICE_REMOVE = 5;
 
     private const int RESULT_SUCCESS = 1;
     private const int RESULT_ERROR = 2;
@@ -1311,7 +1312,7 @@ namespace Fine.Proxima.GuiTest.Model
     {
       CurrentProgressValue = 0;
       InstallResult = RESULT_SERVICE_SUCCESS;
-      ProgressMode = PROGRESS_SERVICE;
+      ProgressMode = PROGRESS_SERVICE_REMOVE;
       await PerformServiceUninstall();
       CurrentViewId = VIEW_RESULT_INFO;
     }
