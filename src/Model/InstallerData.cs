@@ -585,6 +585,8 @@ namespace Fine.Proxima.GuiTest.Model
         OnPropertyChanged("Email");
       else if (e.PropertyName == "Loc")
         OnLocChanged();
+      else if (e.PropertyName == "AllowTruss4")
+        OnPropertyChanged("AllowTruss4");
       else if (e.PropertyName == "IsDemoversion")
       {
         OnPropertyChanged("IsDemoversion");

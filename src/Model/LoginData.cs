@@ -129,7 +129,12 @@ namespace Fine.Proxima.GuiTest.Model
         /// </summary>
         public IList<string> NewPrograms { get; private set; } = new List<string>();
 
-        public bool AllowTruss4 { get; private set; }
+        private bool _allowTruss4;
+        public bool AllowTruss4
+        {
+            get { return _allowTruss4; }
+            private set { _allowTruss4 = value; OnPropertyChanged("AllowTruss4"); }
+        }
 
         public ProductsManifest GEO5_ProductManifest { get; private set; }
         public ProductsManifest FINEC_ProductManifest { get; private set; }
