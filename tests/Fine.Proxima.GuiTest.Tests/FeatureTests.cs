@@ -76,6 +76,7 @@ namespace Fine.Proxima.GuiTest.Tests
         {
             string productFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(productFolder, "25010000"));
+            Directory.CreateDirectory(Path.Combine(productFolder, "25020000"));
             try
             {
                 var saved = new UserSelectedFeatures(geo5) { UserSelectedArchitecture = ProductArchitecture.X86 };
@@ -83,6 +84,7 @@ namespace Fine.Proxima.GuiTest.Tests
                 saved.UpdateSelection(new LocaleItem(geo5, "DE") { IsSelected = true });
                 saved.SetNewVersion("24120000");
                 saved.SetNewVersion("25010000");
+                saved.FutureVersionId = "25020000";
                 saved.SaveSelectedFeatures(productFolder);
 
                 var loaded = new UserSelectedFeatures(geo5);
@@ -92,6 +94,7 @@ namespace Fine.Proxima.GuiTest.Tests
                 Assert.Equal("25010000", loaded.CurrentVersionId);
                 // The previous version's folder is gone, so it is not taken.
                 Assert.Null(loaded.PreviousVersionId);
+                Assert.Equal("25020000", loaded.FutureVersionId);
                 Assert.Equal(new[] { "Pile" }, loaded.SelectedProgramsList.ToArray());
                 Assert.Equal(new[] { "DE" }, loaded.SelectedLocalesList.ToArray());
 

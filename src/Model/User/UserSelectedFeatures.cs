@@ -272,6 +272,12 @@ namespace Fine.Proxima.GuiTest.Model.User
                     PreviousVersionId = versionid;
                 }
 
+                versionid = root.Attribute("FutureVersion")?.Value;
+                if (!string.IsNullOrEmpty(versionid) && Directory.Exists(Path.Combine(installPath, versionid)))
+                {
+                    FutureVersionId = versionid;
+                }
+
                 if(string.Equals(CurrentVersionId, PreviousVersionId))
                 {
                     PreviousVersionId = null;
