@@ -143,7 +143,7 @@ namespace Fine.Proxima.GuiTest.Util
             // Windows 10 build 14972 is the first to accept the unprivileged-create flag.
             bool requireUnpriv = winver.Major >= 11 || (winver.Major == 10 && winver.Build >= 14972);
 
-            int opts = SYMBOLIC_LINK_FLAG_ALLOW_UNPRIVILEGED_CREATE;
+            int opts = 0;
             if(requireUnpriv)
             {
                 opts = SYMBOLIC_LINK_FLAG_ALLOW_UNPRIVILEGED_CREATE;
@@ -152,7 +152,7 @@ namespace Fine.Proxima.GuiTest.Util
             // append Directory flag if symlink is a directory symlink
             if (dwFlags == SymbolicLink.Directory)
             {
-                // Directory flag value 1 is combined with the unprivileged flag value 2, giving 3.
+                // Directory flag value 1 is combined with the unprivileged flag value 2 where it is set, giving 3.
                 opts |= ((int) SymbolicLink.Directory);
             }
 
