@@ -1640,6 +1640,7 @@ namespace Fine.Proxima.GuiTest.Model
               }
               return -7;
             }
+            return -1;
           }
           else if (cmd == "exit")
           {
