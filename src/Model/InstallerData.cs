@@ -1557,6 +1557,11 @@ namespace Fine.Proxima.GuiTest.Model
         }
         else
         {
+          // "exit" is written once the helper has connected, so that it does not block on its
+          // read; a helper that ends without connecting is not waited for.
+          Task tPipeConnect = pipeServer.WaitForConnectionAsync();
+          while (!tPipeConnect.IsCompleted && !p.HasExited)
+            await Task.Delay(100);
           await pipe.WriteStringAsync("exit");
         }
 
@@ -1568,6 +1573,7 @@ namespace Fine.Proxima.GuiTest.Model
       finally
       {
         p.Dispose();
+        pipeServer.Dispose();
       }
       // The installed service version is read again no matter how the helper ended. An empty
       // version turns even a helper success into a service error.
