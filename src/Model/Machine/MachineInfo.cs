@@ -177,14 +177,14 @@ namespace Fine.Proxima.GuiTest.Model.Machine
             ServiceControllerStatus status = ServiceControllerStatus.Stopped;
             try
             {
-                ServiceController sc = new ServiceController(ServiceName);
+                using ServiceController sc = new ServiceController(ServiceName);
                 // Reading Status throws when the service does not exist, which jumps straight to
                 // the -5 return.
                 status = sc.Status;
 
                 licStillExists = true;
 
-                if (status != ServiceControllerStatus.Stopped || status != ServiceControllerStatus.StopPending)
+                if (status != ServiceControllerStatus.Stopped && status != ServiceControllerStatus.StopPending)
                 {
                     stopFailed = true;
                     // A failed or timed-out stop is swallowed; the uninstall step still runs.
@@ -367,7 +367,7 @@ namespace Fine.Proxima.GuiTest.Model.Machine
 
             try
             {
-                ServiceController sc = new ServiceController(ServiceName);
+                using ServiceController sc = new ServiceController(ServiceName);
                 sc.Start();
                 return 1;
             }
