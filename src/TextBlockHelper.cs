@@ -101,9 +101,31 @@ namespace Fine.Proxima.GuiTest
                 if (inpc != null)
                 {
                     upListTB[textBlock] = value;
+                    // One subscription a context is enough, as each one re-renders every TextBlock.
+                    inpc.PropertyChanged -= Dto_PropertyChangedTB;
                     inpc.PropertyChanged += Dto_PropertyChangedTB;
+                    textBlock.Unloaded -= TextBlock_Unloaded;
+                    textBlock.Unloaded += TextBlock_Unloaded;
                 }
             }
+        }
+
+        /// <summary>
+        /// A TextBlock that leaves the tree is released, and registered again when it is loaded back.
+        /// </summary>
+        private static void TextBlock_Unloaded(object sender, RoutedEventArgs e)
+        {
+            var textBlock = (TextBlock)sender;
+            textBlock.Unloaded -= TextBlock_Unloaded;
+            upListTB.Remove(textBlock);
+            textBlock.Loaded += TextBlock_Loaded;
+        }
+
+        private static void TextBlock_Loaded(object sender, RoutedEventArgs e)
+        {
+            var textBlock = (TextBlock)sender;
+            textBlock.Loaded -= TextBlock_Loaded;
+            UpdateStringTB(textBlock, GetFormattedText(textBlock), true);
         }
 
         /// <summary>
@@ -134,9 +156,30 @@ namespace Fine.Proxima.GuiTest
                 if (inpc != null)
                 {
                     upListHL[hyperlink] = value;
+                    inpc.PropertyChanged -= Dto_PropertyChangedHL;
                     inpc.PropertyChanged += Dto_PropertyChangedHL;
+                    hyperlink.Unloaded -= Hyperlink_Unloaded;
+                    hyperlink.Unloaded += Hyperlink_Unloaded;
                 }
             }
+        }
+
+        /// <summary>
+        /// Same rule as for TextBlocks: released when unloaded, registered again when loaded.
+        /// </summary>
+        private static void Hyperlink_Unloaded(object sender, RoutedEventArgs e)
+        {
+            var hyperlink = (Hyperlink)sender;
+            hyperlink.Unloaded -= Hyperlink_Unloaded;
+            upListHL.Remove(hyperlink);
+            hyperlink.Loaded += Hyperlink_Loaded;
+        }
+
+        private static void Hyperlink_Loaded(object sender, RoutedEventArgs e)
+        {
+            var hyperlink = (Hyperlink)sender;
+            hyperlink.Loaded -= Hyperlink_Loaded;
+            UpdateStringHL(hyperlink, GetFormattedText(hyperlink), true);
         }
 
         /// <summary>
@@ -206,7 +249,7 @@ namespace Fine.Proxima.GuiTest
                             break;
                         // var needs an id attribute and a non-null data context. It reads a public
                         // property by reflection, and a property returning null fails at ToString.
-                        // The value is taken at render time and refreshed only on "Loc".
+                        // The value is taken at render time and refreshed on "Loc" and when loaded again.
                         case "VAR":
                             var id = childNode.Attributes["id"].Value;
                             var type = dataContext.GetType();
