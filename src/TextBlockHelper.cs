@@ -247,13 +247,13 @@ namespace Fine.Proxima.GuiTest
                             Underline underline = new Underline(subSpan);
                             span.Inlines.Add(underline);
                             break;
-                        // var needs an id attribute and a non-null data context. It reads a public
-                        // property by reflection, and a property returning null fails at ToString.
-                        // The value is taken at render time and refreshed on "Loc" and when loaded again.
+                        // var needs an id attribute. It reads a public property of the data context
+                        // by reflection, and a property returning null fails at ToString. The value
+                        // is taken at render time and refreshed on "Loc" and when loaded again.
                         case "VAR":
                             var id = childNode.Attributes["id"].Value;
-                            var type = dataContext.GetType();
-                            var member = type.GetProperty(id);
+                            var type = dataContext?.GetType();
+                            var member = type?.GetProperty(id);
                             if (member != null)
                             {
                                 var memberValue = member.GetValue(dataContext).ToString();
@@ -264,8 +264,8 @@ namespace Fine.Proxima.GuiTest
                             }
                             else
                             {
-                                // For an unknown property the id itself is shown, so a misspelt
-                                // name stays visible.
+                                // For an unknown property, or no data context yet, the id itself
+                                // is shown, so a misspelt name stays visible.
                                 span.Inlines.Add(id);
                             }
                             break;
