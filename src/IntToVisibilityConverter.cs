@@ -29,7 +29,7 @@ namespace Fine.Proxima.GuiTest
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             int ivalue = (int)value;
-            return ((ivalue == this.Value || ivalue == this.Value2 || ivalue==Value3 ? this.EqualValue : this.DifferentValue));
+            return (ivalue == this.Value || ivalue == this.Value2 || ivalue==Value3 ? this.EqualValue : this.DifferentValue);
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {

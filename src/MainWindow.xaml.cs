@@ -91,7 +91,7 @@ namespace Fine.Proxima.GuiTest
             {
                 // 0x0084 is WM_NCHITTEST; returning 2 (HTCAPTION) makes every point of the window
                 // behave as a caption, so it can be dragged anywhere.
-                case (uint)0x0084:
+                case 0x0084:
                     handled = true;
                     return new IntPtr(2);
             }
@@ -186,7 +186,7 @@ namespace Fine.Proxima.GuiTest
                 double d = lp.X * lp.X + lp.Y * lp.Y;
                 // 22500 is 150 squared, so the pointer counts as near within 150 px of that
                 // corner.
-                if (d < 15000.0 + 7500.0)
+                if (d < 22500.0)
                 {
                     lastNearLangSelect = DateTime.Now; 
                 }

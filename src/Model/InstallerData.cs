@@ -168,7 +168,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _isInstallChanged))
+        if (value != _isInstallChanged)
         {
           _isInstallChanged = value;
           OnPropertyChanged("IsInstallChanged");
@@ -187,7 +187,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _productTab))
+        if (value != _productTab)
         {
           _productTab = value;
           OnPropertyChanged("ProductTab");
@@ -205,7 +205,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _currentViewId))
+        if (value != _currentViewId)
         {
           _currentViewId = value;
           OnPropertyChanged("CurrentViewId");
@@ -225,7 +225,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _CurrentProgressValue))
+        if (value != _CurrentProgressValue)
         {
           _CurrentProgressValue = value;
           OnPropertyChanged("CurrentProgressValue");
@@ -243,7 +243,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _TotalProgressValue))
+        if (value != _TotalProgressValue)
         {
           _TotalProgressValue = value;
           OnPropertyChanged("TotalProgressValue");
@@ -277,7 +277,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _canCancel))
+        if (value != _canCancel)
         {
           _canCancel = value;
           OnPropertyChanged("CanCancel");
@@ -295,7 +295,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _userCanceled))
+        if (value != _userCanceled)
         {
           _userCanceled = value;
           OnPropertyChanged("UserCanceled");
@@ -314,7 +314,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _installResult))
+        if (value != _installResult)
         {
           _installResult = value;
           OnPropertyChanged("InstallResult");
@@ -332,7 +332,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _progressMode))
+        if (value != _progressMode)
         {
           _progressMode = value;
           OnPropertyChanged("ProgressMode");
@@ -350,7 +350,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(value == _needsServiceUpdate))
+        if (value != _needsServiceUpdate)
         {
           _needsServiceUpdate = value;
           OnPropertyChanged("NeedsServiceUpdate");
@@ -382,7 +382,7 @@ namespace Fine.Proxima.GuiTest.Model
       {
         // Reference comparison. Assigning a new item resets IsInstallChanged and raises every
         // property that depends on the product.
-        if (!((object)value == (object)_selectedProduct))
+        if (value != _selectedProduct)
         {
           _selectedProduct = value;
           IsInstallChanged = false;
@@ -606,7 +606,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(_IsValidFeatureInput == value))
+        if (_IsValidFeatureInput != value)
         {
           _IsValidFeatureInput = value;
           OnPropertyChanged("IsValidFeatureInput");
@@ -622,7 +622,7 @@ namespace Fine.Proxima.GuiTest.Model
       }
       set
       {
-        if (!(_FeatureInputErrorId == value))
+        if (_FeatureInputErrorId != value)
         {
           _FeatureInputErrorId = value;
           OnPropertyChanged("FeatureInputErrorId");

@@ -279,7 +279,7 @@ namespace Fine.Proxima.GuiTest.Model.Machine
 
                 try
                 {
-                    using (Process p = new Process() { })
+                    using (Process p = new Process())
                     {
                         bool isKilled = false;
 
@@ -344,7 +344,7 @@ namespace Fine.Proxima.GuiTest.Model.Machine
 
             try
             {
-                using (Process p = new Process() { })
+                using (Process p = new Process())
                 {
                     bool isKilled = false;
 
