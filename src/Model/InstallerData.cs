@@ -702,10 +702,7 @@ namespace Fine.Proxima.GuiTest.Model
         int result = -a.IsSelected.CompareTo(b.IsSelected);
         if (result == 0)
         {
-          if (result == 0)
-          {
-            result = string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase);
-          }
+          result = string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase);
         }
         return result;
       });
@@ -879,20 +876,16 @@ namespace Fine.Proxima.GuiTest.Model
       var files = new List<ProductFile>();
 
       ProductsManifest productManifest;
-      ProductDefinition prodDef;
       switch (SelectedProduct.ProductGroup)
       {
         case ProductGroup.GEO5:
           productManifest = LoginData.GEO5_ProductManifest;
-          prodDef = GEO5_ProductDefinition;
           break;
         case ProductGroup.FINEC:
           productManifest = LoginData.FINEC_ProductManifest;
-          prodDef = FINEC_ProductDefinition;
           break;
         case ProductGroup.TRUSS4:
           productManifest = LoginData.TRUSS4_ProductManifest;
-          prodDef = TRUSS4_ProductDefinition;
           break;
         default:
           throw new Exception("wrong product 4758");
@@ -1046,16 +1039,13 @@ namespace Fine.Proxima.GuiTest.Model
               if (file.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
               {
                 hasShortcut = true;
-                string fullName_o = Path.Combine(commonFolder, file.Name);
+                string fullName = Path.Combine(commonFolder, file.Name);
                 string args = string.Format("-update {0} {1}", SelectedProduct.ProductName, SelectedProduct.ProductVersion);
                 if (IsDemoversion)
                   args += " -demo " + SelectedProduct.ProductName;
-                {
-                  string fullName = fullName_o;
-                  string sname = CreateShortcut(shortcutFolder, fullName, TextBlockHelper.EvaluateString(this, Loc.Shortcut_ProductUpdate), fullName, 0, args);
-                  sname = Path.GetFileName(sname);
-                  shortcutFiles[sname] = true;
-                }
+                string sname = CreateShortcut(shortcutFolder, fullName, TextBlockHelper.EvaluateString(this, Loc.Shortcut_ProductUpdate), fullName, 0, args);
+                sname = Path.GetFileName(sname);
+                shortcutFiles[sname] = true;
 
                 try
                 {
@@ -1068,16 +1058,9 @@ namespace Fine.Proxima.GuiTest.Model
                   // Pokud se nepodaří smazat, nevadí... 
                 }
 
-                {
-                  string fullName = Path.Combine(commonFolder, file.Name);
-                  string args2 = "-openlicsvc";
-                  {
-                    string target = fullName;
-                    string sname = CreateShortcut(shortcutFolder, target, Loc.Shortcut_FineLicensingService, target, 0, args2);
-                    sname = Path.GetFileName(sname);
-                    shortcutFiles[sname] = true;
-                  }
-                }
+                sname = CreateShortcut(shortcutFolder, fullName, Loc.Shortcut_FineLicensingService, fullName, 0, "-openlicsvc");
+                sname = Path.GetFileName(sname);
+                shortcutFiles[sname] = true;
               }
             }
             else
@@ -1086,12 +1069,9 @@ namespace Fine.Proxima.GuiTest.Model
               {
                 hasShortcut = true;
                 string fullName = Path.Combine(targetFolder, file.Name);
-                {
-                  string target = fullName;
-                  string sname = CreateShortcut(shortcutFolder, target, file.ProgramName, fullName, 0, null);
-                  sname = Path.GetFileName(sname);
-                  shortcutFiles[sname] = true;
-                }
+                string sname = CreateShortcut(shortcutFolder, fullName, file.ProgramName, fullName, 0, null);
+                sname = Path.GetFileName(sname);
+                shortcutFiles[sname] = true;
               }
             }
           }
@@ -1672,8 +1652,8 @@ namespace Fine.Proxima.GuiTest.Model
 
     /// <summary>
     /// Picks the suggested product after a sign-in change. An unknown value falls back to GEO5.
-    /// Demo accounts get the full demo edition, and others get the item built with 2025 and the
-    /// account's new programs.
+    /// Demo accounts get the full demo edition, and others get the item built with the current
+    /// product version and the account's new programs.
     /// </summary>
     private void LoginData_LoginStateChanged(object sender, EventArgs e)
     {
@@ -1703,11 +1683,10 @@ namespace Fine.Proxima.GuiTest.Model
           ProductTab = VIEWTAB_GEO5;
           break;
       }
-      string productName = prodDef.Name;
       UpdateNeedsServiceUpdate();
       if (!LoginData.IsDemoversion)
       {
-        SelectedProduct = ProductEditionItem.CreateProximaItem(prodDef, manifestVersion, 2025, LoginData.NewPrograms);
+        SelectedProduct = ProductEditionItem.CreateProximaItem(prodDef, manifestVersion, ProductEditionItem.CurrentProductVersion, LoginData.NewPrograms);
       }
       else
       {
@@ -1750,11 +1729,10 @@ namespace Fine.Proxima.GuiTest.Model
           ProductTab = VIEWTAB_GEO5;
           break;
       }
-      string productName = prodDef.Name;
       UpdateNeedsServiceUpdate();
       if (!LoginData.IsDemoversion)
       {
-        SelectedProduct = ProductEditionItem.CreateProximaItem(prodDef, manifestVersion, 2025, LoginData.NewPrograms);
+        SelectedProduct = ProductEditionItem.CreateProximaItem(prodDef, manifestVersion, ProductEditionItem.CurrentProductVersion, LoginData.NewPrograms);
       }
       else
       {

@@ -13,7 +13,7 @@ namespace Fine.Proxima.GuiTest.Model
     /// </summary>
     class ProductEditionItem
     {
-        private const int CurrentProductVersion = 2025;
+        internal const int CurrentProductVersion = 2025;
 
         private readonly ProductDefinition definition;
         private readonly IList<string> licensedPrograms;
