@@ -172,8 +172,6 @@ namespace Fine.Proxima.GuiTest.Model.Machine
             TimeSpan waitInterval = new TimeSpan(0, 1, 00);
 
 
-            bool licStillExists = false;
-            bool stopFailed = false;
             ServiceControllerStatus status = ServiceControllerStatus.Stopped;
             try
             {
@@ -182,17 +180,13 @@ namespace Fine.Proxima.GuiTest.Model.Machine
                 // the -5 return.
                 status = sc.Status;
 
-                licStillExists = true;
-
                 if (status != ServiceControllerStatus.Stopped && status != ServiceControllerStatus.StopPending)
                 {
-                    stopFailed = true;
                     // A failed or timed-out stop is swallowed; the uninstall step still runs.
                     try
                     {
                         sc.Stop();
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, waitInterval);
-                        stopFailed = false;
                     }
                     catch { }
                 }
@@ -281,8 +275,6 @@ namespace Fine.Proxima.GuiTest.Model.Machine
                 {
                     using (Process p = new Process())
                     {
-                        bool isKilled = false;
-
                         p.StartInfo.FileName = existFile;
                         p.StartInfo.Arguments = "-uninstall";
                         p.StartInfo.CreateNoWindow = true;
@@ -292,7 +284,6 @@ namespace Fine.Proxima.GuiTest.Model.Machine
                         // instead and -5 is still returned.
                         if (p.WaitForExit((int)waitInterval.TotalMilliseconds))
                         {
-                            licStillExists = false;
                             return 1;
                         }
                     }
@@ -346,8 +337,6 @@ namespace Fine.Proxima.GuiTest.Model.Machine
             {
                 using (Process p = new Process())
                 {
-                    bool isKilled = false;
-
                     p.StartInfo.FileName = targetFile;
                     p.StartInfo.Arguments = "-install";
                     p.StartInfo.CreateNoWindow = true;
@@ -538,12 +527,12 @@ namespace Fine.Proxima.GuiTest.Model.Machine
         {
             using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                using (RegistryKey systemInfo = root.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName, false))
+                using (RegistryKey serviceKey = root.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName, false))
                 {
-                    object nbr = systemInfo?.GetValue("ImagePath");
-                    if (nbr != null && nbr is string)
+                    object imagePath = serviceKey?.GetValue("ImagePath");
+                    if (imagePath != null && imagePath is string)
                     {
-                        return (string)nbr;
+                        return (string)imagePath;
                     }
 
 
