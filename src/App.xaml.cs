@@ -134,8 +134,8 @@ namespace Fine.Proxima.GuiTest
                 // Shutdown from falling through into UI setup.
                 if (!(string.IsNullOrEmpty(pipeGuid) || string.IsNullOrEmpty(sourcePath) || string.IsNullOrEmpty(targetPath)))
                 {
-                    int existCode = InstallerData.ServiceInstallClient(pipeGuid, sourcePath, targetPath);
-                    Application.Current.Shutdown(existCode);
+                    int exitCode = InstallerData.ServiceInstallClient(pipeGuid, sourcePath, targetPath);
+                    Application.Current.Shutdown(exitCode);
                 }
                 else
                 {

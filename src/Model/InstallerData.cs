@@ -1592,33 +1592,33 @@ namespace Fine.Proxima.GuiTest.Model
           var cmd = pipe.ReadString();
           if (cmd == "run" || cmd == "remove")
           {
-            var sfile = pipe.ReadString();
-            var sfile1 = pipe.ReadString();
+            var sourceFile = pipe.ReadString();
+            var targetFile = pipe.ReadString();
             // The paths come from the pipe but are checked against the folders given on this
             // process's own command line. This limits the elevated install to files under those
             // two roots.
-            if (!sfile.StartsWith(sourcePath, StringComparison.OrdinalIgnoreCase))
+            if (!sourceFile.StartsWith(sourcePath, StringComparison.OrdinalIgnoreCase))
             {
               return -3;
             }
-            if (!sfile1.StartsWith(targetPath, StringComparison.OrdinalIgnoreCase))
+            if (!targetFile.StartsWith(targetPath, StringComparison.OrdinalIgnoreCase))
             {
               return -4;
             }
             // "remove" returns what DoRemoveService returns: 1 on success, -5 otherwise.
             if (cmd == "remove")
             {
-              return Model.Machine.GaldaRel.DoRemoveService(sfile, sfile1);
+              return GaldaRel.DoRemoveService(sourceFile, targetFile);
             }
 
-            int install = Model.Machine.GaldaRel.DoInstallService(sfile, sfile1);
+            int install = GaldaRel.DoInstallService(sourceFile, targetFile);
             if (install == 1)
             {
               // The version is queried up to five times, with a 1000 argument each time, before -7
               // is returned.
               for (int i = 0; i < 5; i++)
               {
-                string ssver = Model.Machine.GaldaRel.GetApiServiceVersionSync(1000);
+                string ssver = GaldaRel.GetApiServiceVersionSync(1000);
                 if (ssver != null)
                 {
                   return install;
