@@ -19,16 +19,16 @@ namespace Fine.Proxima.GuiTest.GUI
 
         private void BtnOK_Click(object sender, RoutedEventArgs e)
         {
-            ConfigData last = (ConfigData)this.DataContext;
+            ConfigData data = (ConfigData)this.DataContext;
 
-            last.CloseConfigView(true);
+            data.CloseConfigView(true);
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            ConfigData last = (ConfigData)this.DataContext;
+            ConfigData data = (ConfigData)this.DataContext;
 
-            last.CloseConfigView(false);
+            data.CloseConfigView(false);
         }
 
         /// <summary>
@@ -37,11 +37,11 @@ namespace Fine.Proxima.GuiTest.GUI
         /// </summary>
         private void BrowseBtn_Click(object sender, RoutedEventArgs e)
         {
-            ConfigData last = (ConfigData)this.DataContext;
+            ConfigData data = (ConfigData)this.DataContext;
 
             using (var fbd = new System.Windows.Forms.FolderBrowserDialog())
             {
-                string path = last.InstallLocation;
+                string path = data.InstallLocation;
 
                 while (true)
                 {
@@ -64,7 +64,7 @@ namespace Fine.Proxima.GuiTest.GUI
 
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
-                    last.InstallLocation = fbd.SelectedPath;
+                    data.InstallLocation = fbd.SelectedPath;
                 }
             }
         }

@@ -18,16 +18,16 @@ namespace Fine.Proxima.GuiTest.GUI
 
         private void BtnOK_Click(object sender, RoutedEventArgs e)
         {
-            InstallerData last = (InstallerData)this.DataContext;
+            InstallerData data = (InstallerData)this.DataContext;
 
-            last.CloseFeatureCustomization(true);
+            data.CloseFeatureCustomization(true);
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            InstallerData last = (InstallerData)this.DataContext;
+            InstallerData data = (InstallerData)this.DataContext;
 
-            last.CloseFeatureCustomization(false);
+            data.CloseFeatureCustomization(false);
         }
 
         /// <summary>

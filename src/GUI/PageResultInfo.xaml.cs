@@ -24,9 +24,9 @@ namespace Fine.Proxima.GuiTest.GUI
         /// </summary>
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            InstallerData last = (InstallerData)this.DataContext;
+            InstallerData data = (InstallerData)this.DataContext;
 
-            string url = WebUtil.PrepareWebUrl(e.Uri.AbsoluteUri, last.SelectedProduct.ProductGroup, last.Loc.LangCode);
+            string url = WebUtil.PrepareWebUrl(e.Uri.AbsoluteUri, data.SelectedProduct.ProductGroup, data.Loc.LangCode);
 
             Process.Start(new ProcessStartInfo(url));
             e.Handled = true;
@@ -34,9 +34,9 @@ namespace Fine.Proxima.GuiTest.GUI
 
         private void BtnCloseResult_Click(object sender, RoutedEventArgs e)
         {
-            InstallerData last = (InstallerData)this.DataContext;
+            InstallerData data = (InstallerData)this.DataContext;
 
-            last.CloseWindow();
+            data.CloseWindow();
         }
     }
 }
