@@ -177,25 +177,25 @@ namespace Fine.Proxima.GuiTest.Model.Product
             var programDict = new Dictionary<string, XElement>();
             foreach (var item in root.Elements("Program"))
             {
-                var fileId = item.Attribute("Name").Value;
+                var programId = item.Attribute("Name").Value;
                 foreach (var filesElement in item.Elements("Files"))
                 {
                     var architectureValue = ProductArchitectureHelper.ParseProductArchitecture(filesElement.Attribute("Architecture").Value);
                     if (architectureValue == architecture)
                     {
-                        if (fileId.EndsWith("_4", StringComparison.OrdinalIgnoreCase))
+                        if (programId.EndsWith("_4", StringComparison.OrdinalIgnoreCase))
                         {
-                            fileId = fileId.Substring(0, fileId.Length - 2);
+                            programId = programId.Substring(0, programId.Length - 2);
                         }
-                        else if (fileId.EndsWith("_5", StringComparison.OrdinalIgnoreCase))
+                        else if (programId.EndsWith("_5", StringComparison.OrdinalIgnoreCase))
                         {
-                            fileId = fileId.Substring(0, fileId.Length - 2);
+                            programId = programId.Substring(0, programId.Length - 2);
                         }
-                        else if (fileId.EndsWith("_ec", StringComparison.OrdinalIgnoreCase))
+                        else if (programId.EndsWith("_ec", StringComparison.OrdinalIgnoreCase))
                         {
-                            fileId = fileId.Substring(0, fileId.Length - 3);
+                            programId = programId.Substring(0, programId.Length - 3);
                         }
-                        programDict[fileId] = filesElement;
+                        programDict[programId] = filesElement;
                         break;
                     }
                 }

@@ -255,12 +255,11 @@ namespace Fine.Proxima.GuiTest.Model.User
                 var doc = XDocument.Load(Path.Combine(installPath, FileName));
                 var root = doc.Root;
                 
-                var versionid = root.Attribute("Architecture")?.Value;
-                var arch = Product.ProductArchitectureHelper.ParseProductArchitecture(versionid);
+                var arch = Product.ProductArchitectureHelper.ParseProductArchitecture(root.Attribute("Architecture")?.Value);
                 if(arch != Product.ProductArchitecture.Unknown)
                     UserSelectedArchitecture = arch;
 
-                versionid = root.Attribute("CurrentVersion")?.Value;
+                var versionid = root.Attribute("CurrentVersion")?.Value;
                 if (!string.IsNullOrEmpty(versionid) && Directory.Exists(Path.Combine(installPath, versionid)))
                 {
                     CurrentVersionId = versionid;
