@@ -205,12 +205,11 @@ namespace Fine.Proxima.GuiTest
         /// </summary>
         private static Inline Process(object dataContext, string value, out bool needupdate)
         {
-            bool netforceUpdateDataContext = false;
+            needupdate = false;
             var xmlDoc = new XmlDocument();
             xmlDoc.LoadXml("<x>" + value + "</x>");
             Span span = new Span();
-            InternalProcess(dataContext, span, xmlDoc.ChildNodes[0], ref netforceUpdateDataContext);
-            needupdate = netforceUpdateDataContext;
+            InternalProcess(dataContext, span, xmlDoc.ChildNodes[0], ref needupdate);
             return span;
         }
 
