@@ -32,8 +32,8 @@ namespace Fine.Proxima.GuiTest
         }
 
         /// <summary>
-        /// The setter is private and the shown code never sets it, so it stays false unless
-        /// overridden, and a bad name brings up Debug.Fail instead of an exception.
+        /// The setter is private and nothing sets it, so it stays false unless overridden, and a
+        /// bad name brings up Debug.Fail instead of an exception.
         /// </summary>
         protected virtual Boolean ThrowOnInvalidPropertyName { get; private set; }
 

@@ -33,7 +33,7 @@ namespace Fine.Proxima.GuiTest
         /// </summary>
         public bool AllowDouble
         {
-            // Fixed at true with no setter, so nothing in the shown code can switch parallel
+            // Fixed at true with no setter, so nothing in this program can switch parallel
             // versions off.
             get => true;
         }
